@@ -20,8 +20,12 @@ namespace HardwareManager
         stopOperation,              // stop operation
         stageIRShotPosition,        // move to IR shot position
         /// <summary>
-        /// Last member, so its value is 11.
+        /// Its value is 11.
         /// </summary>
-        stageIRTopLocate            // move the stage to locate axis center to top of IR image
+        stageIRTopLocate,           // move the stage to locate axis center to top of IR image
+        /// <summary>
+        /// Last member, so its value is 12.
+        /// </summary>
+        stagePixelOffset            // offset of the stage in microns
     }
 }
