@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using HardwareBase;
 using ContainerManager;
 using FileManager;
 using HardwareManager;
@@ -56,6 +59,26 @@ namespace HardwareManager.Tests
 		public static string Msg(msgID id, params object[] args)
 		{
 			return String.Format(new fileManager(Folder).errorLogger.GetMessage(id), args);
+		}
+
+		// the instrument of that stand-in type the manager loaded
+		public static T Device<T>(hardwareManager hm) where T : Instrument
+		{
+			foreach(Instrument i in (Instrument[])typeof(hardwareManager).GetField("instruments", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hm))
+				if(i is T) return (T)i;
+			return null;
+		}
+
+		public static void WaitForThreads(hardwareManager hm)
+		{
+			for(int i = 0; i < 200 && hm.ThreadRunning(); i++) Thread.Sleep(50);
+			Assert.False(hm.ThreadRunning());
+		}
+
+		// removes one instrument type from hardwareload.xml
+		public static void Unload(string typeName)
+		{
+			Edit("hardwareload.xml", "<assemblyTypeName><assemblyName>HardwareManager</assemblyName><typeName>Hardware." + typeName + "</typeName></assemblyTypeName>", "");
 		}
 	}
 }
