@@ -2280,11 +2280,11 @@ namespace HardwareManager
 				CurrentObjective = (CommonTypesParms.objectiveID)thrnewLens;
 				return true;
 			}
-			chgLensThread = new Thread(new ThreadStart(ChangeLensThread));
+			Thread changeThread = chgLensThread = new Thread(new ThreadStart(ChangeLensThread));
 			chgLensThread.Start();
 			// Waits up to 60 s. On timeout it returns false, but the thread keeps running and
 			// clears chgLensThread itself later.
-			bool chgserrov = chgLensThread.Join(60000);
+			bool chgserrov = changeThread.Join(60000);
 			if(!chgserrov) return false;
 			return true;
 		}
