@@ -3577,7 +3577,7 @@ namespace HardwareManager
 		public bool GetLightPath(out CommonTypesParms.LightPathSelection lpPort)
 		{
 			HardwareParameters newParams = new HardwareParameters();
-			bool retval = SendHardwareCommand(hardwareType.btLightPath, hardwareAction.write, false, hardwareCommands.stagemoveto, ref newParams, null);
+			bool retval = SendHardwareCommand(hardwareType.btLightPath, hardwareAction.read, false, hardwareCommands.stagemoveto, ref newParams, null);
 			lpPort = (retval ? (LightPathSelection)newParams.O : LightPathSelection.unknown);
 			return retval;
 		}
