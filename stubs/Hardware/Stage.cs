@@ -41,6 +41,13 @@ namespace Hardware
 			return base.Initialize();
 		}
 
+		// stops a running cut or capture
+		public override void KillCommandThread()
+		{
+			stopRequested = true;
+			base.KillCommandThread();
+		}
+
 		public override void ResetSpecialFlags()
 		{
 			stopRequested = false;

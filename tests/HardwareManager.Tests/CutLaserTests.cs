@@ -45,8 +45,10 @@ namespace HardwareManager.Tests
 				new object[] { result.pointsdone, result.errorstr, stage.x, z, laser.power, laser.on });
 		}
 
-		[Fact]
-		public void StopOperationCutsTheCutShort()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void StopOrKillCutsTheCutShort(bool kill)
 		{
 			Stage stage;
 			hardwareManager hm = AtCutStart(out stage);
@@ -56,7 +58,8 @@ namespace HardwareManager.Tests
 			Thread.Sleep(100);
 			Assert.True(hm.ThreadRunning());
 			Assert.False(hm.SetTrackball(true, null));
-			hm.StageStopOperation();
+			if(kill) Assert.True(hm.KillCurrentOperation());
+			else hm.StageStopOperation();
 			Rig.WaitForThreads(hm);
 			Assert.True(result.pointsdone < 3);
 		}
