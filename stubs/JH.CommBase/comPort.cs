@@ -22,7 +22,7 @@ namespace JH.CommBase
 		}
 
 		// the firmware at the far end of the line
-		public static string AnsweringPort = "2";
+		private const string AnsweringPort = "2";
 		public static string Version = "2.10";
 		public static bool StageBump = false;
 		public static bool CapLimit = false;

@@ -55,7 +55,7 @@ namespace HardwareManager.Tests
 			CutCaptureResult result = new CutCaptureResult();
 			ArrayList points = Points(400, 3);
 			hm.CutPoints(ref points, 1000, 35, false, ref result, null);
-			Thread.Sleep(100);
+			Rig.WaitUntil(() => Rig.Device<UVLaser>(hm).on);
 			Assert.True(hm.ThreadRunning());
 			Assert.False(hm.SetTrackball(true, null));
 			if(kill) Assert.True(hm.KillCurrentOperation());

@@ -28,9 +28,8 @@ namespace HardwareManager.Tests
 		{
 			hardwareManager hm = Beating();
 			hm.RestartCCUHeartBeat();
-			for(int i = 0; i < 60 && !seen.Contains(callbackAction.startedCCU); i++) Thread.Sleep(100);
+			Rig.WaitUntil(() => { lock(seen) return seen.Contains(callbackAction.startedCCU); });
 			hm.StopCCUHeartBeat();
-			Assert.Contains(callbackAction.startedCCU, seen);
 			Assert.Contains("CCU heartbeat restarted", Rig.Read("hardwaremanager.log"));
 		}
 
@@ -62,7 +61,7 @@ namespace HardwareManager.Tests
 			CutCaptureResult result = new CutCaptureResult();
 			ArrayList points = new ArrayList(new[] { new PointF(400, 0), new PointF(800, 0), new PointF(1200, 0) });
 			hm.CutPoints(ref points, 1000, 35, false, ref result, null);
-			Thread.Sleep(100);
+			Rig.WaitUntil(() => Rig.Device<UVLaser>(hm).on);
 			UVLaser.towerTilted = true;
 			hm.DoCCUHeartBeat();
 			Rig.WaitForThreads(hm);

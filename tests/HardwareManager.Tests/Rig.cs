@@ -69,10 +69,15 @@ namespace HardwareManager.Tests
 			return null;
 		}
 
+		public static void WaitUntil(Func<bool> condition)
+		{
+			for(int i = 0; i < 500 && !condition(); i++) Thread.Sleep(20);
+			Assert.True(condition());
+		}
+
 		public static void WaitForThreads(hardwareManager hm)
 		{
-			for(int i = 0; i < 200 && hm.ThreadRunning(); i++) Thread.Sleep(50);
-			Assert.False(hm.ThreadRunning());
+			WaitUntil(() => !hm.ThreadRunning());
 		}
 
 		// removes one instrument type from hardwareload.xml
