@@ -34,12 +34,10 @@ namespace JH.CommBase
 		public errorLog log = null;
 		private bool isOpen = false;
 		private string portName;
-		private bool simComm;
 
 		public comPort(int baudRate, string port, bool simComm, string checksum, int s364, int sCCU)
 		{
 			portName = port;
-			this.simComm = simComm;
 		}
 
 		public bool IsOpen
