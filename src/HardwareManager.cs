@@ -903,7 +903,7 @@ namespace HardwareManager
 				// The stage index is cached after the first lookup.
 				if(istage != -1) insid = istage;
 				else retval = GetInstrument(hardwareType.btStage, false, out insid);
-				if(insid < maxInstruments)
+				if(retval && insid < maxInstruments)
 				{
 					// A busy stage makes the express move fail instead of cutting the busy command
 					// short.

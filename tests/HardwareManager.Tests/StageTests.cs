@@ -169,5 +169,17 @@ namespace HardwareManager.Tests
 			Assert.False(hm.MoveCapRobot(100, null, out errormsg));
 			Assert.Equal(Rig.Msg(msgID.INSTNOTFND, "cap robot"), errormsg);
 		}
+
+		[Fact]
+		public void ExpressMoveWithNoStageMovesNothing()
+		{
+			hardwareManager hm = Rig.Start(f => Rig.Unload("Stage"));
+			string errormsg;
+			float z;
+			hm.SetFocus(640);
+			Assert.False(hm.MoveStageEx(1000, 2000, out errormsg));
+			hm.GetCurrentFocusPosition(out z);
+			Assert.Equal(new object[] { Rig.Msg(msgID.INSTNOTFND, "stage"), 640f }, new object[] { errormsg, z });
+		}
 	}
 }
