@@ -184,7 +184,7 @@ namespace Hardware
 			p.singleValue1 = minStepX; p.singleValue2 = minStepY;
 		}
 
-		// visits the points at the given speed; a stop request ends it early
+		// visits the points at the given speed; a stop request ends this run early, and only this one
 		private int RunPoints(ArrayList points, int micronsPerSecond)
 		{
 			int done = 0;
@@ -196,6 +196,7 @@ namespace Hardware
 				x = pt.X; y = pt.Y;
 				done++;
 			}
+			stopRequested = false;
 			return done;
 		}
 	}

@@ -65,6 +65,23 @@ namespace HardwareManager.Tests
 		}
 
 		[Fact]
+		public void CaptureAfterAStoppedCutVisitsAllItsPoints()
+		{
+			Stage stage;
+			hardwareManager hm = AtCutStart(out stage);
+			CutCaptureResult result = new CutCaptureResult();
+			ArrayList points = Points(400, 3);
+			hm.CutPoints(ref points, 1000, 35, false, ref result, null);
+			Rig.WaitUntil(() => Rig.Device<UVLaser>(hm).on);
+			hm.StageStopOperation();
+			Rig.WaitForThreads(hm);
+			points = Points(10, 2);
+			hm.CapturePoints(ref points, ref result, null);
+			Rig.WaitForThreads(hm);
+			Assert.Equal(new object[] { 2, Rig.Msg(msgID.CAPDONE) }, new object[] { result.pointsdone, result.errorstr });
+		}
+
+		[Fact]
 		public void NothingIsCutWithTheForkDown()
 		{
 			Stage stage;
