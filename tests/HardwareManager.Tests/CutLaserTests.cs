@@ -48,7 +48,7 @@ namespace HardwareManager.Tests
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
-		public void StopOrKillCutsTheCutShort(bool kill)
+		public void StopOrKillCutsOnlyTheCutInProgressShort(bool kill)
 		{
 			Stage stage;
 			hardwareManager hm = AtCutStart(out stage);
@@ -62,19 +62,7 @@ namespace HardwareManager.Tests
 			else hm.StageStopOperation();
 			Rig.WaitForThreads(hm);
 			Assert.True(result.pointsdone < 3);
-		}
-
-		[Fact]
-		public void CaptureAfterAStoppedCutVisitsAllItsPoints()
-		{
-			Stage stage;
-			hardwareManager hm = AtCutStart(out stage);
-			CutCaptureResult result = new CutCaptureResult();
-			ArrayList points = Points(400, 3);
-			hm.CutPoints(ref points, 1000, 35, false, ref result, null);
-			Rig.WaitUntil(() => Rig.Device<UVLaser>(hm).on);
-			hm.StageStopOperation();
-			Rig.WaitForThreads(hm);
+			// the stop ended that cut only: a capture after it visits all its points
 			points = Points(10, 2);
 			hm.CapturePoints(ref points, ref result, null);
 			Rig.WaitForThreads(hm);
