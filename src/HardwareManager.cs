@@ -653,13 +653,12 @@ namespace HardwareManager
 			// Find stage instrument
 			for(insid = 0; insid < maxInstruments; insid++)
 				if(instruments[insid] != null && instruments[insid].Type == CommonTypesParms.hardwareType.btStage) break;
-			// When the stage or laser is missing, the thread returns without calling the delegate
-			// or clearing capcutThread.
+			// When the stage or laser is missing, the thread ends with the not-found text.
 			if(insid == maxInstruments)
 			{
 				dummy = firmwareComm.log.GetMessage(msgID.INSTNOTFND);
 				errstr = String.Format(dummy, "stage");
-				return;
+				goto ended;
 			}
 			instance = insid;
 			instruments[instance].ResetSpecialFlags();
@@ -690,7 +689,7 @@ namespace HardwareManager
 			{
 				dummy = firmwareComm.log.GetMessage(msgID.INSTNOTFND);
 				errstr = String.Format(dummy, "uv laser");
-				return;
+				goto ended;
 			}
 			iuvlaser = insid;
 			// The stage position, and optionally Z, is saved so they can be restored after the
@@ -726,6 +725,7 @@ namespace HardwareManager
 			// errorstr is replaced by the done message, so any exception text is not passed on in
 			// the result.
 			errstr = firmwareComm.log.GetMessage(msgID.CUTDONE);
+		ended:
 			thrResult.errorstr = errstr; thrResult.pointsdone = pointsdone;
 			thrResult = null ; points = null;
 			if(thrDelegate != null)
@@ -766,7 +766,7 @@ namespace HardwareManager
 			{
 				dummy = firmwareComm.log.GetMessage(msgID.INSTNOTFND);
 				errstr = String.Format(dummy, "stage");
-				return;
+				goto ended;
 			}
 			instance = insid;
 			// Find instrument
@@ -776,7 +776,7 @@ namespace HardwareManager
 			{
 				dummy = firmwareComm.log.GetMessage(msgID.INSTNOTFND);
 				errstr = String.Format(dummy, "IR laser");
-				return;
+				goto ended;
 			}
 			iirlaser = insid;
 			GetCurrentStagePositionEx(out lastknownX, out lastknownY, true, true);
@@ -797,6 +797,7 @@ namespace HardwareManager
 				errstr = exc.Message;
 			}
 			errstr = firmwareComm.log.GetMessage(msgID.CAPDONE);
+		ended:
 			thrResult.errorstr = errstr; thrResult.pointsdone = pointsdone;
 			thrResult = null ; points = null;
 			if(thrDelegate != null)
@@ -834,7 +835,7 @@ namespace HardwareManager
 			float prevFocus = 500;
 
 			// Move focus out if stage to cross region
-			if(SimulateOrTrackball(true, false, out tbstate) || !CapRobotForkUp()) return true;
+			if(!CapRobotForkUp() || SimulateOrTrackball(true, false, out tbstate)) return true;
 			// When the move crosses a region, region info is updated, focus is backed off and then
 			// returned to its previous Z after the move.
 			if(checkCrossRegion)
@@ -973,12 +974,13 @@ namespace HardwareManager
 			errormsg = "";
 			int insid;
 			bool tbstate;
-			if(SimulateOrTrackball(true, false, out tbstate) || !CapRobotForkUp()) return true;
+			if(!CapRobotForkUp() || SimulateOrTrackball(true, false, out tbstate)) return true;
 			if(GetInstrument(hardwareType.btStage, false, out insid))
 			{
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
 				{
 					errormsg = String.Format(fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED), "Stage");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -1082,6 +1084,7 @@ namespace HardwareManager
 						catch(System.Exception exc)
 						{
 							string errormsg = exc.Message;
+							retval = false;
 						}
 						break;
 					}
@@ -1855,6 +1858,7 @@ namespace HardwareManager
 			if(!bok)
 			{
 				caprobotThread = null;
+				if(tbstate) SetTrackball(true, null);
 				return;
 			}
 			SetStageRegionInfo(0, newx, 0, newy, 0, out errormsg);
@@ -1862,6 +1866,7 @@ namespace HardwareManager
 			if(!bok)
 			{
 				caprobotThread = null;
+				if(tbstate) SetTrackball(true, null);
 				return;
 			}
 			SetStageRegionInfo(0, newx, 0, newy, 0, out errormsg);
@@ -2538,6 +2543,7 @@ namespace HardwareManager
 				{
 					string dummy = fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED);
 					errormsg = String.Format(dummy, "Focus");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -2579,6 +2585,7 @@ namespace HardwareManager
 					{
 						string dummy = fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED);
 						string errormsg = String.Format(dummy, "Focus");
+						if(tbstate) SetTrackball(true, null);
 						return false;
 					}
 					try
@@ -2618,6 +2625,7 @@ namespace HardwareManager
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
 				{
 					string errmsg = String.Format(fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED), "Focus");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -2654,6 +2662,7 @@ namespace HardwareManager
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
 				{
 					string errmsg = String.Format(fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED), "Focus");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -2691,6 +2700,7 @@ namespace HardwareManager
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
 				{
 					errormsg = String.Format(fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED), "Focus");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -2727,6 +2737,7 @@ namespace HardwareManager
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
 				{
 					errormsg = String.Format(fileMgr.errorLogger.GetMessage(msgID.INSTFAULTED), "Focus");
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
 				}
 				try
@@ -2780,7 +2791,10 @@ namespace HardwareManager
 			if(GetInstrument(hardwareType.btFocus, false, out insid))
 			{
 				if(instruments[insid].CurrentState == hardwareState.Faulted)
+				{
+					SimulateOrTrackball(true, tbstate, out tbstate);
 					return false;
+				}
 				try
 				{
 					instruments[insid].commandEndMethod = iDelegate;
@@ -2812,6 +2826,7 @@ namespace HardwareManager
 		}
 		public bool GetCurrentFocusPositionEx(out float zmicrons, bool adjparZ)
 		{
+			bool retval = true;
 			zmicrons = 0;
 			int insid;
 			bool tbstate;
@@ -2830,6 +2845,7 @@ namespace HardwareManager
 				catch(System.Exception exc)
 				{
 					string errormsg = exc.Message;
+					retval = false;
 				}
 			}
 			else
@@ -2838,7 +2854,7 @@ namespace HardwareManager
 				string errormsg = String.Format(verify, "focus");
 			}
 			SimulateOrTrackball(true, tbstate, out tbstate);
-			return true;
+			return retval;
 		}
 		public bool GetCurrentFocusPositionMem(out float zmicrons, bool adjparZ)
 		{
@@ -3186,7 +3202,7 @@ namespace HardwareManager
 			return FluorExeCommands(hardwareCommands.lockControlPanel, bLock, out errormsg);
 
 		}
-		public bool FluorTurnLampOn(bool bOnOff, string errormsg)
+		public bool FluorTurnLampOn(bool bOnOff, out string errormsg)
 		{
 			return FluorExeCommands(hardwareCommands.turnLampOn, bOnOff, out errormsg);
 
@@ -3657,8 +3673,8 @@ namespace HardwareManager
 				// Only a failed candidate reaches this point, because success breaks out of the
 				// loop first. Its logger is detached and its port closed before the next one is
 				// tried.
-				firmwareComm.log = null;
-				if(firmwareComm.IsOpen) firmwareComm.Close();
+				if(firmwareComm != null) firmwareComm.log = null;
+				if(firmwareComm != null && firmwareComm.IsOpen) firmwareComm.Close();
 				portname = startfrom.ToString() ; ++startfrom;
 			}
 			if(!retval)
@@ -4263,6 +4279,7 @@ namespace HardwareManager
 			catch
 			{
 				// An unreadable cap robot file gives default values and does not throw.
+				reader.Close();
 				s = new caprobotSerializer();
 			}
 

@@ -69,6 +69,24 @@ namespace HardwareManager.Tests
 			Assert.Equal(new object[] { 2, Rig.Msg(msgID.CAPDONE) }, new object[] { result.pointsdone, result.errorstr });
 		}
 
+		[Theory]
+		[InlineData("Stage", true, "stage")]
+		[InlineData("UVLaserEnhanced", true, "uv laser")]
+		[InlineData("IRLaser", false, "IR laser")]
+		public void CutOrCaptureWithoutItsInstrumentEndsAndSaysWhich(string typeName, bool cut, string name)
+		{
+			hardwareManager hm = Rig.Start(f => Rig.Unload(typeName));
+			CutCaptureResult result = new CutCaptureResult();
+			ArrayList points = Points(10, 2);
+			ManualResetEvent done = new ManualResetEvent(false);
+			hm.SetTrackball(true, null);
+			if(cut) hm.CutPoints(ref points, 10000, 35, false, ref result, s => done.Set());
+			else hm.CapturePoints(ref points, ref result, s => done.Set());
+			Assert.True(done.WaitOne(10000));
+			Rig.WaitForThreads(hm);
+			Assert.Equal(new object[] { 0, Rig.Msg(msgID.INSTNOTFND, name), true }, new object[] { result.pointsdone, result.errorstr, hm.GetTrackball() });
+		}
+
 		[Fact]
 		public void NothingIsCutWithTheForkDown()
 		{

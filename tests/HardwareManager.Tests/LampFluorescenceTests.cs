@@ -53,7 +53,7 @@ namespace HardwareManager.Tests
 			Assert.True(hm.FluorInitialized());
 			Assert.False(hm.FluorRunTimedExp(out errormsg));
 			Assert.Equal("lamp is off", errormsg);
-			Assert.True(hm.FluorConnect(out errormsg) && hm.FluorTurnLampOn(true, "") && hm.FluorShutterOpen(true, out errormsg) && hm.FluorLockPanel(true, out errormsg));
+			Assert.True(hm.FluorConnect(out errormsg) && hm.FluorTurnLampOn(true, out errormsg) && hm.FluorShutterOpen(true, out errormsg) && hm.FluorLockPanel(true, out errormsg));
 			Assert.True(hm.FluorRunTimedExp(out errormsg) && hm.FluorClearAlarm(out errormsg));
 			Assert.True(hm.FluorGetStatus(out status));
 			Assert.True(status.connected && status.lampOn && status.shutterOpen && status.panelLocked && !status.alarm);

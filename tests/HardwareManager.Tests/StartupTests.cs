@@ -30,6 +30,9 @@ namespace HardwareManager.Tests
 			Assert.Equal(8000f, crpos);
 			Assert.Contains("<float>50</float>", Rig.Read("recentsaved.xml"));
 			Assert.Contains("Hardware manager initialized", Rig.Read("hardwaremanager.log"));
+			// an unreadable cap robot file gives the default park position, and shutdown goes on
+			hm = Rig.Start(f => Rig.Edit("caprobotconfig.xml", "<", "?"));
+			Assert.True(hm.Shutdown(out errormsg), errormsg);
 		}
 
 		[Theory]
