@@ -2300,12 +2300,12 @@ namespace HardwareManager
 			string dummy = "";
 			statusDelegate statdelegateInt = new statusDelegate(hwstatusCallback);
 			actionDelegate actdelegateInt = new actionDelegate(turretCallback);
-			int cureObj, currentObj;
-			GetCurrentLens(out cureObj, out dummy);
+			int currentPos, currentObj;
+			GetCurrentLens(out currentPos, out dummy);
 			// Turret position 0 means no position is known, so the current objective is taken as
 			// -1.
-			if(cureObj == 0) currentObj = -1;
-			else GetObjective(cureObj, out currentObj);
+			if(currentPos == 0) currentObj = -1;
+			else GetObjective(currentPos, out currentObj);
 			// Selecting the objective already in place does nothing, and no delegate is called.
 			if (thrnewLens == currentObj) { chgLensThread = null; return ; }
 
@@ -2317,7 +2317,7 @@ namespace HardwareManager
 
 				GetCurrentStagePositionEx(out lastknownX, out lastknownY, true, true);
 				GetCurrentFocusPositionEx(out lastknownZ, true);
-				lastknownPos = cureObj;
+				lastknownPos = currentPos;
 				lastknownObj = currentObj;
 			}
 			int newposition;
@@ -3941,10 +3941,10 @@ namespace HardwareManager
 			} //lock(hwmgrLockHB)
 			// This read runs outside the heartbeat lock. A change is reported only when the value
 			// in memory differs from the last one seen.
-			float xx = 0;
-			if(GetCurrentFocusPositionMem(out xx, false) && HeartbeatZpos != xx)
+			float zPos = 0;
+			if(GetCurrentFocusPositionMem(out zPos, false) && HeartbeatZpos != zPos)
 			{
-				this.HeartbeatZpos = xx;
+				this.HeartbeatZpos = zPos;
 				rptCCUHeartbeat(callbackAction.FocusPositionChange, new laserStatus());
 			}
 		} // ccuHeartbeatProc()
