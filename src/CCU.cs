@@ -129,9 +129,7 @@ namespace HardwareManager
 				}
 			}
 
-			CommonTypesParms.hardwareType ht = CommonTypesParms.hardwareType.HARD_CCU;
-
-			this.Type = ht;
+			this.Type = CommonTypesParms.hardwareType.HARD_CCU;
 			this.CurrentState = CommonTypesParms.hardwareState.STATE_UNKNOWN;
 			mode = comPort.enmCOMMode.textMode;
 			string scmd = null;

@@ -995,7 +995,7 @@ namespace HardwareManager
 					retval = instruments[insid].Execute(hardwareAction.write, hardwareCommands.cutboundaries, newParams, out newParams);
 					// cut boundaries (sets maxStepX, maxStepY, minStepX, minStepY)
 					curRegion    = newParams.intValue1;
-					maxRegStepX  = (float)newParams.intValue1;
+					maxRegStepX  = newParams.intValue1;
 					maxRegStepY  = newParams.intValue2;
 					minRegStepX  = newParams.singleValue1;
 					minRegStepY  = newParams.singleValue2;
@@ -1457,7 +1457,7 @@ namespace HardwareManager
 					retval = instruments[insid].Execute(hardwareAction.callback, hardwareCommands.stagesetregioninfo, newParams, out newParams);
 					// cut boundaries (sets maxStepX, maxStepY, minStepX, minStepY)
 					curRegion    = slide;
-					maxRegStepX  = (float)newParams.intValue1;
+					maxRegStepX  = newParams.intValue1;
 					maxRegStepY  = newParams.intValue2;
 					minRegStepX  = newParams.singleValue1;
 					minRegStepY  = newParams.singleValue2;
@@ -2173,13 +2173,11 @@ namespace HardwareManager
 		/// </summary>
 		public bool GetAvailableLenses(out string[] lensName, out string errormsg) // returns list of objectives / item index in list is same as instance
 		{
-			string[] OutList = new string[instrumentTypeNames.Length];
 			errormsg = "";
-			lensName = OutList;
+			lensName = new string[instrumentTypeNames.Length];
 			for(uint i=0; i<instrumentTypeNames.Length; i++)
 			{
-				OutList[i] = instrumentTypeNames[i];
-				lensName[i] = OutList[i];
+				lensName[i] = instrumentTypeNames[i];
 			}
 			return true;
 		}
@@ -2289,9 +2287,7 @@ namespace HardwareManager
 			chgLensThread.Start();
 			// Waits up to 60 s. On timeout it returns false, but the thread keeps running and
 			// clears chgLensThread itself later.
-			bool chgserrov = changeThread.Join(60000);
-			if(!chgserrov) return false;
-			return true;
+			return changeThread.Join(60000);
 		}
 		private void ChangeLensThread()
 		{
