@@ -2859,7 +2859,7 @@ namespace HardwareManager
 			HardwareParameters hwp = new HardwareParameters();
 			hwp.Objective = (int)_CurrentObjective;
 			hwp.boolValue = adjparZ; 
-			hwp.intValue1 = 1;
+			hwp.intValue1 = (int)getStagePositionOption.memory;
 			if(retval = FocusSendCommand(null, hardwareAction.read, hardwareCommands.stagemoveto, ref hwp, false))
 			{
 				zmicrons = hwp.PositionZ;
@@ -3982,7 +3982,7 @@ namespace HardwareManager
 		// Get options from hardwareload.xml
 		private void LoadOptions()
 		{
-			LicenseOptions.licenseOptions options = new LicenseOptions.licenseOptions(40);
+			LicenseOptions.licenseOptions options = new LicenseOptions.licenseOptions(instruments.Length);
 			LicenseOptions.licenseOptions.assemblyTypeNamesSerializer types = options.GetOptions("hardwareload.xml");
 			int i = 0;
 			instrumentTypeNames = new string[types.names.Length];
